@@ -11,7 +11,7 @@ namespace Tests
 {
     public sealed class JobTests : SceneTest
     {
-        private static readonly string[] All = GameScene.Groups;
+        internal static readonly string[] All = GameScene.Groups;
 
         [Fact]
         public void Job01_LoadWritesEverySettingAndUsesEditedValuesInsideTheirRange()
@@ -46,10 +46,10 @@ namespace Tests
 
             Run("rebuild", "scene Second");
             Wait(0.05f);
-            Assert.Equal(2, Discoveries());
+            Assert.Equal(2, Count("HUD element discovery:"));
             Run("rebuild");
             Wait(2.5f);
-            Assert.Equal(3, Discoveries());
+            Assert.Equal(3, Count("HUD element discovery:"));
             Assert.Equal(0f, Scene.Alpha("Silk"));
         }
 
@@ -204,7 +204,5 @@ namespace Tests
             Wait(0.3f);
             AssertShown(All);
         }
-
-        private int Discoveries() => Log.Split("HUD element discovery:").Length - 1;
     }
 }

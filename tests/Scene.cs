@@ -6,7 +6,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Configuration;
 using Example;
+using HideHudSilksong;
 using UnityEngine;
 using Xunit;
 
@@ -35,9 +37,16 @@ namespace Tests
         /// <summary>Writes the given "[section]" and "key = value" lines, then loads the plug-in.</summary>
         protected void Load(params string[] settings)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-            File.WriteAllLines(ConfigPath, settings);
+            Settings(settings);
             Scene.Load();
+        }
+
+        /// <summary>Writes the given lines as the settings file and reads it back.</summary>
+        protected static PluginConfig Settings(params string[] lines)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllLines(ConfigPath, lines);
+            return new PluginConfig(new ConfigFile(ConfigPath, true));
         }
 
         protected void Wait(float seconds) => Scene.Wait(seconds);
@@ -54,6 +63,8 @@ namespace Tests
         protected Component[] Renderers() => Scene.Hud.transform.GetComponentsInChildren<Component>(true)
             .Where(c => c is Renderer || c is UnityEngine.UI.Graphic || c is tk2dBaseSprite || c is tk2dTextMesh || c is TMProOld.TMP_Text)
             .ToArray();
+
+        protected int Count(string message) => Log.Split(message).Length - 1;
 
         protected void AssertShown(params string[] groups)
         {
