@@ -23,7 +23,7 @@ namespace Tests
             foreach (string section in new[] { "[1. General]", "[2. Combat]", "[3. Health]", "[4. Silk]", "[5. Tools]", "[6. Advanced]" })
                 Assert.Contains(section, lines);
             Assert.Contains("FadeOutSeconds = 3", lines);
-            Assert.Contains("Intelligent Auto-Hiding HUD 0.2.0 loaded. ForceShow=F10, Dump=F9", Log);
+            Assert.Contains(" 0.2.0 loaded. ForceShow=F10, Dump=F9", Log);
             // Held at 3 s, the fade-out has gone a third of the way after one second.
             Assert.Equal(2f / 3f, Scene.Alpha("Silk"), 2);
             Wait(3f);

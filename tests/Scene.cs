@@ -18,7 +18,7 @@ namespace Tests
 {
     public abstract class SceneTest : IDisposable
     {
-        protected static readonly string ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", "com.elmelia.hidehudsilksong.cfg");
+        protected static readonly string ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config", HideHudPlugin.PluginGuid + ".cfg");
 
         private readonly StringWriter log = new StringWriter();
         private readonly TextWriter console = Console.Out;

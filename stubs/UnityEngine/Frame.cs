@@ -53,10 +53,7 @@ namespace UnityEngine
     {
         public DefaultExecutionOrderAttribute(int order)
         {
-            this.order = order;
         }
-
-        public int order { get; }
     }
 }
 
