@@ -49,8 +49,9 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             entries.Add(entry);
+            // Setting a saved value saves the file too.
             if (saved.TryGetValue(section + "/" + key, out string text)) entry.SetSerializedValue(text);
-            Save();
+            else Save();
             return entry;
         }
 
