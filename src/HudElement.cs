@@ -200,6 +200,12 @@ namespace HideHudSilksong
                 Collect<TMPro.TMP_Text>(root, Kind.Tmp);
                 Collect<TMProOld.TMP_Text>(root, Kind.TmpOld);
             }
+
+            // A renderer that has left the roots gets its base alpha back before its entry goes.
+            foreach (var pair in carryOver)
+            {
+                if (!seen.Contains(pair.Key)) SetAlpha(pair.Key, pair.Value.Kind, pair.Value.BaseAlpha);
+            }
         }
 
         private void Collect<T>(Transform root, Kind kind) where T : Component

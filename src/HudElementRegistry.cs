@@ -324,11 +324,11 @@ public sealed class HudElementRegistry
         {
             if (ToolIcons[i])
             {
-                // The climb is blocked only by the spool and health anchors, so several icons
-                // under one wrapper collapse into a single root.
+                // The climb is blocked only by the spool, health anchors and Health's roots, so
+                // several icons under one wrapper collapse into a single root.
                 toolRoots.Add(ClimbWhileExclusive(
                     ToolIcons[i].transform,
-                    transform => SpoolOrAnchor(transform)));
+                    transform => SpoolOrAnchor(transform) || Overlaps(transform, Health.Roots)));
             }
         }
 

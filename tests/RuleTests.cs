@@ -234,13 +234,18 @@ namespace Tests
         }
 
         [Fact]
-        public void WithoutAnchorOrCrestTheHealthGroupIsFoundByName()
+        public void WithoutAnchorOrCrestTheHealthGroupIsFoundByNameAndToolsStopBelowItsWrapper()
         {
             Object.Destroy(Hud.GetChild(1).GetComponents<HealthSpecialHealIndicator>()[0]);
             Object.Destroy(Crest.gameObject);
+            var row = new GameObject("Row");
+            row.transform.SetParent(Hud);
+            Hud.GetChild(2).SetParent(row.transform);
+            Hud.GetChild(1).SetParent(row.transform);
             Load();
             Wait(0.1f);
-            Assert.Contains("Health element resolved by NAME fallback: HudCanvas/Masks", Log);
+            Assert.Contains("Health element resolved by NAME fallback: HudCanvas/Row/Masks", Log);
+            Assert.Contains("Tools: HudCanvas/Row/ToolWrapper", Log);
         }
 
         [Fact]
