@@ -64,7 +64,7 @@ public sealed class HudElementRegistry
     /// <summary>
     /// Yields the same seven objects in the same order on every enumeration.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<HudElement> AllElements()
+    public IEnumerable<HudElement> AllElements()
     {
         yield return Health;
         yield return Silk;
@@ -212,27 +212,27 @@ public sealed class HudElementRegistry
         }
 
         // The crest icon, found through the bind orb frame.
-        Transform backboneRoot = null;
+        Transform crestRoot = null;
         // Only the first BindOrbHudFrame found is considered, and it is used only when it lies
         // below HudRoot.
         var bindOrbFrame = Object.FindFirstObjectByType<BindOrbHudFrame>(FindObjectsInactive.Include);
 
         if (bindOrbFrame && bindOrbFrame.transform.IsChildOf(HudRoot))
         {
-            backboneRoot = bindOrbFrame.transform;
+            crestRoot = bindOrbFrame.transform;
 
             // Inside the spool: climb to the spool's direct child, unless
             // that child holds most of the spool's renderers.
-            if (spool && backboneRoot.IsChildOf(spool.transform) && backboneRoot != spool.transform)
+            if (spool && crestRoot.IsChildOf(spool.transform) && crestRoot != spool.transform)
             {
-                // Stops when the parent is the spool, so backboneRoot becomes the spool's direct
+                // Stops when the parent is the spool, so crestRoot becomes the spool's direct
                 // child that contains the frame.
-                while (backboneRoot.parent != null && backboneRoot.parent != spool.transform)
+                while (crestRoot.parent != null && crestRoot.parent != spool.transform)
                 {
-                    backboneRoot = backboneRoot.parent;
+                    crestRoot = crestRoot.parent;
                 }
 
-                int candidateRenderers = backboneRoot.GetComponentsInChildren<Renderer>(true).Length;
+                int candidateRenderers = crestRoot.GetComponentsInChildren<Renderer>(true).Length;
                 int spoolRenderers = spool.GetComponentsInChildren<Renderer>(true).Length;
 
                 // A child holding more than half the spool's renderers is rejected. For example,
@@ -242,26 +242,26 @@ public sealed class HudElementRegistry
                 if (candidateRenderers * 2 > spoolRenderers)
                 {
                     log.LogWarning(
-                        $"Crest candidate {GetPath(backboneRoot)} holds {candidateRenderers}/{spoolRenderers} "
+                        $"Crest candidate {GetPath(crestRoot)} holds {candidateRenderers}/{spoolRenderers} "
                         + "spool renderers; using the bind orb object itself instead.");
-                    backboneRoot = bindOrbFrame.transform;
+                    crestRoot = bindOrbFrame.transform;
                 }
             }
             else
             {
                 // Outside the spool, the climb continues while the parent contains no spool, tool
                 // icon or health anchor.
-                backboneRoot = ClimbWhileExclusive(
-                    backboneRoot,
+                crestRoot = ClimbWhileExclusive(
+                    crestRoot,
                     transform => SpoolOrToolOrAnchor(transform));
             }
         }
 
         // Also reached when the frame lies outside HudRoot. The search is breadth-first for a name
         // containing "crest" that contains no tool icon or health anchor.
-        if (!backboneRoot)
+        if (!crestRoot)
         {
-            backboneRoot = FindByNameFragment(
+            crestRoot = FindByNameFragment(
                 HudRoot,
                 ["crest"],
                 transform => ToolOrAnchor(transform));
@@ -272,8 +272,8 @@ public sealed class HudElementRegistry
         {
             // Without a spool this block is skipped and Silk keeps the roots from an earlier
             // resolve.
-            Transform[] silkSpecific = backboneRoot && backboneRoot.IsChildOf(spool.transform)
-                ? [backboneRoot]
+            Transform[] silkSpecific = crestRoot && crestRoot.IsChildOf(spool.transform)
+                ? [crestRoot]
                 : null;
             Silk.SetRoots([spool.transform], silkSpecific);
         }
@@ -287,11 +287,11 @@ public sealed class HudElementRegistry
             healthRoots.Add(ClimbWhileExclusive(anchor, transform => SpoolOrTool(transform)));
         }
 
-        if (backboneRoot)
+        if (crestRoot)
         {
             // The crest root joins Health as well; when it lies inside the spool it is also Silk's
             // specific part.
-            healthRoots.Add(backboneRoot);
+            healthRoots.Add(crestRoot);
         }
 
         // Last resort: name-based discovery.
@@ -341,7 +341,7 @@ public sealed class HudElementRegistry
         // subscribes to.
         Transform lavaBell = null;
         Transform wreathRoot = null;
-        Transform reserveBindApex = null;
+        Transform reserveBindRoot = null;
 
         foreach (var register in Object.FindObjectsByType<EventRegister>(
             FindObjectsInactive.Include, FindObjectsSortMode.None))
@@ -374,7 +374,7 @@ public sealed class HudElementRegistry
             }
             else if (register.SubscribedEvent == ReserveBindUsedEvent)
             {
-                reserveBindApex = receiver;
+                reserveBindRoot = receiver;
             }
         }
 
@@ -382,7 +382,7 @@ public sealed class HudElementRegistry
         // disappeared stops being managed.
         SetSingleRoot(LavaBell, lavaBell);
         SetSingleRoot(MaggotCharm, wreathRoot);
-        SetSingleRoot(ReserveBind, reserveBindApex);
+        SetSingleRoot(ReserveBind, reserveBindRoot);
 
         // Every other HudGlobalHide under the HUD root that no element
         // above already covers.
@@ -424,7 +424,7 @@ public sealed class HudElementRegistry
         AppendGroup(sb, LavaBell);
         AppendGroup(sb, MaggotCharm);
         AppendGroup(sb, ReserveBind);
-        sb.AppendLine("  Crest icon: " + (backboneRoot ? GetPath(backboneRoot) : "(not found — shares silk visibility)"));
+        sb.AppendLine("  Crest icon: " + (crestRoot ? GetPath(crestRoot) : "(not found — shares silk visibility)"));
         sb.Append($"  ToolHudIcons: {ToolIcons.Count}, resolved={Resolved}");
 
         if (Resolved)
