@@ -139,7 +139,7 @@ namespace HideHudSilksong
             enemiesNear = false;
 
             Vector3 heroPos = hero.transform.position;
-            Vector2 heroPos2 = (Vector2)heroPos;
+            Vector2 heroPos2 = heroPos;
             // Squared radii let the loop compare against sqrMagnitude without a square root per
             // enemy; a radius of 8 gives 64.
             float proximityRadiusSq = cfg.ProximityRadius.Value * cfg.ProximityRadius.Value;
@@ -167,10 +167,9 @@ namespace HideHudSilksong
                 {
                     // The handler marks this enemy as a confirmed threat and restarts the linger
                     // window.
-                    HealthManager confirmedHm = hm;
                     hm.TookDamage += () =>
                     {
-                        confirmedCombatants.Add(confirmedHm);
+                        confirmedCombatants.Add(hm);
                         NotifySignal();
                     };
                 }
@@ -195,7 +194,7 @@ namespace HideHudSilksong
                 // line of sight is required, a false result from the Terrain line cast between
                 // hero and enemy; and the enemy on screen when that is required.
                 if (distanceSq <= proximityRadiusSq
-                    && (!requireLineOfSight || !Helper.LineCast2DHit(heroPos2, (Vector2)enemyPos, TerrainLayerMask, ref sightHit))
+                    && (!requireLineOfSight || !Helper.LineCast2DHit(heroPos2, enemyPos, TerrainLayerMask, ref sightHit))
                     && (!liveCamera || IsOnScreen(liveCamera, enemyPos, onScreenPadding)))
                 {
                     enemiesNear = true;
@@ -224,14 +223,14 @@ namespace HideHudSilksong
             }
             if (cfg.HoldDuringArenas.Value && BattleStartedField != null && BattleCompletedField != null)
             {
-                float bestArenaSq = cfg.ArenaMaxDistance.Value * cfg.ArenaMaxDistance.Value;
+                float arenaMaxDistanceSq = cfg.ArenaMaxDistance.Value * cfg.ArenaMaxDistance.Value;
                 foreach (BattleScene battle in battleScenes)
                 {
                     // Cached battles may have been destroyed or disabled since the last refresh,
                     // so both cases are skipped.
                     if (!battle || !battle.isActiveAndEnabled) continue;
-                    Vector2 battlePos = (Vector2)battle.transform.position;
-                    if ((battlePos - heroPos2).sqrMagnitude > bestArenaSq) continue;
+                    Vector2 battlePos = battle.transform.position;
+                    if ((battlePos - heroPos2).sqrMagnitude > arenaMaxDistanceSq) continue;
                     // A battle counts only after it has started and before it has completed.
                     if ((bool)BattleStartedField.GetValue(battle) && !(bool)BattleCompletedField.GetValue(battle))
                     {
