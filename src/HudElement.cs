@@ -210,9 +210,8 @@ namespace HideHudSilksong
 
         private void Collect<T>(Transform root, Kind kind) where T : Component
         {
-            foreach (T found in root.GetComponentsInChildren<T>(true))
+            foreach (T component in root.GetComponentsInChildren<T>(true))
             {
-                Component component = found;
                 if (IsExcluded(component.transform) || !seen.Add(component)) continue;
 
                 Entry previous;

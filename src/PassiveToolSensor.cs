@@ -54,7 +54,7 @@ public sealed class PassiveToolSensor
             HideHudPlugin.Log.LogWarning(
                 "Tool '" + ReserveBindToolName + "' not found (game update?). Reserve Bind icon now follows combat visibility only.");
         }
-        return (bool)reserveBindTool;
+        return reserveBindTool;
     }
 
     private bool ReadReserveBindFlag(HeroController hero)

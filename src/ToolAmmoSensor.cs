@@ -32,7 +32,7 @@ public sealed class ToolAmmoSensor : ResourceSensor
         {
             // Seeds a rolling hash with multiplier 31, so the stamp changes when any tool's
             // remaining or capacity changes, taken in icon order.
-            long s = 17;
+            long hash = 17;
             int remaining = 0, capacity = 0;
             bool any = false;
             foreach (ToolHudIcon icon in registry.ToolIcons)
@@ -45,8 +45,8 @@ public sealed class ToolAmmoSensor : ResourceSensor
                 // the fraction.
                 if (cap <= 0) continue;
                 int rem = tool.SavedData.AmountLeft;
-                s = s * 31 + rem;
-                s = s * 31 + cap;
+                hash = hash * 31 + rem;
+                hash = hash * 31 + cap;
                 remaining += rem;
                 capacity += cap;
                 any = true;
@@ -59,7 +59,7 @@ public sealed class ToolAmmoSensor : ResourceSensor
                 fraction = 1f;
                 return true;
             }
-            stamp = s;
+            stamp = hash;
             // Two tools at 3 of 5 and 1 of 5 give 4 of 10, so the fraction is 0.4.
             fraction = capacity > 0 ? Mathf.Clamp01(remaining / (float)capacity) : 1f;
             return true;
